@@ -26,6 +26,11 @@ namespace PubLPApi.Tests
             stub.Close();
         }
 
+        private string DayLog(string folder)
+        {
+            return File.ReadAllText(Path.Combine(dir, folder, DateTime.Now.ToString("yyyyMMdd") + ".txt"));
+        }
+
         [Fact]
         public void RetType0GivesEchoWithoutQuotes()
         {
@@ -40,7 +45,7 @@ namespace PubLPApi.Tests
 
             Assert.Equal(1, new PubLableP().GetPubFuncData(Url, json, "1", "label.txt", ref rtnVal, ref errMsg));
             Assert.Equal(Encoding.GetEncoding("gb2312").GetBytes(json), File.ReadAllBytes(Path.Combine(dir, "ApiLoadFiles", "label.txt")));
-            string log = File.ReadAllText(Path.Combine(dir, "ApiPubLog", DateTime.Now.ToString("yyyyMMdd") + ".txt"));
+            string log = DayLog("ApiPubLog");
             Assert.Contains(Url, log);
             Assert.Contains(json, log);
         }
@@ -51,7 +56,7 @@ namespace PubLPApi.Tests
             Assert.Equal(0, new PubLableP().GetPubFuncData(Url, "not json", "0", "", ref rtnVal, ref errMsg));
             Assert.Equal(string.Empty, rtnVal);
             Assert.NotEmpty(errMsg);
-            Assert.Contains("Message：" + errMsg, File.ReadAllText(Path.Combine(dir, "ApiPubLog", DateTime.Now.ToString("yyyyMMdd") + ".txt")));
+            Assert.Contains("Message：" + errMsg, DayLog("ApiPubLog"));
         }
 
         [Fact]
@@ -59,7 +64,7 @@ namespace PubLPApi.Tests
         {
             Assert.Equal(-1, new PubLableP().GetPubFuncData("http://127.0.0.1:1/", "{}", "0", "", ref rtnVal, ref errMsg));
             Assert.NotEmpty(errMsg);
-            Assert.Contains(errMsg, File.ReadAllText(Path.Combine(dir, "ApiPubLog", "ErrLog", DateTime.Now.ToString("yyyyMMdd") + ".txt")));
+            Assert.Contains(errMsg, DayLog(Path.Combine("ApiPubLog", "ErrLog")));
         }
 
         [Fact]
