@@ -35,9 +35,10 @@ namespace PubLPApi
                 //写入
                 byte[] buf = encoding.GetBytes("\"" + strJsonEnc + "\"");
                 wReq.ContentLength = buf.Length;
-                Stream stream = wReq.GetRequestStream();
-                stream.Write(buf, 0, buf.Length);
-                stream.Close();
+                using (Stream stream = wReq.GetRequestStream())
+                {
+                    stream.Write(buf, 0, buf.Length);
+                }
 
                 //返回
                 HttpWebResponse resp = (HttpWebResponse)wReq.GetResponse();
@@ -257,6 +258,13 @@ namespace PubLPApi
             catch
             {
                 return def;
+            }
+            finally
+            {
+                if (info != null)
+                {
+                    info.Close();
+                }
             }
             return strValue;
         }
