@@ -306,7 +306,7 @@ namespace PubLPApi
         public static string Decrypt(string str, string key)
         {
             byte[] keyArray = System.Text.Encoding.UTF8.GetBytes(key);
-            byte[] toEncryptArray = Convert.FromBase64String(str);
+            byte[] toDecryptArray = Convert.FromBase64String(str);
 
             RijndaelManaged rDel = new RijndaelManaged();
             rDel.Key = keyArray;
@@ -314,7 +314,7 @@ namespace PubLPApi
             rDel.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
             rDel.IV = System.Text.Encoding.UTF8.GetBytes(Iv);
             ICryptoTransform cTransform = rDel.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
             return System.Text.Encoding.UTF8.GetString(resultArray);
         }
     }
